@@ -1,0 +1,37 @@
+using System;
+using QuaraNo.Orm.Entities;
+using QuaraNo.Orm.Validators.Attributes;
+
+namespace QuaraNo.Cms.Mailing.Entities
+{
+	/// <summary>
+	/// Join row between one subscriber and one tag.
+	/// </summary>
+	public class MailingMemberTagEntity : EntityBase
+	{
+		public MailingMemberTagEntity() : base(MailingMemberTagFields.Table)
+		{ }
+
+		public UInt32 Id
+		{
+			get { return GetValue<UInt32>(MailingMemberTagFields.Id.Field); }
+			set { this[MailingMemberTagFields.Id.Field] = value; }
+		}
+
+		/// <summary>
+		/// The property is nullable but reads the value as a non-nullable UInt32; the column itself
+		/// allows null.
+		/// </summary>
+		public UInt32? FkMailingMember
+		{
+			get { return GetValue<UInt32>(MailingMemberTagFields.FkMailingMember.Field); }
+			set { this[MailingMemberTagFields.FkMailingMember.Field] = value; }
+		}
+
+		public UInt32? FkTag
+		{
+			get { return GetValue<UInt32>(MailingMemberTagFields.FkTag.Field); }
+			set { this[MailingMemberTagFields.FkTag.Field] = value; }
+		}
+	}
+}

@@ -1,0 +1,23 @@
+using Willow.Cms.Mvc.Entities;
+using Entities.FactoryClasses;
+using QuaraNo.Orm.DatabaseSpecific;
+using QuaraNo.Orm.EntityClasses;
+using QuaraNo.Orm.FactoryClasses;
+using QuaraNo.Orm.HelperClasses;
+using QuaraNo.Orm.Entities;
+using QuaraNo.Orm.Linq;
+
+namespace QuaraNo.Cms.Mailing.Entities
+{
+    // EntityType: MailingMemberTagEntity
+    [EnumEntityFieldReference(typeof(MailingMemberTagFields))]
+    public enum MailingMemberTagFieldIndex : int
+    {
+        ///<summary>Id</summary>
+        Id = 1,
+        ///<summary>FkMailingMember</summary>
+        FkMailingMember,
+        ///<summary>FkTag</summary>
+        FkTag
+    }
+}
