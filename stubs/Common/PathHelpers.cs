@@ -1,0 +1,19 @@
+// Stand-in for the CMS common library's path helpers (QuaraNo.Common.IO).
+using System.IO;
+
+namespace QuaraNo.Common.IO
+{
+    public static class PathHelpers
+    {
+        // Joins the parts and gives the full path.
+        public static string Normalize(params string[] parts)
+        {
+            return Path.GetFullPath(Path.Combine(parts));
+        }
+
+        public static bool DirectoryExists(string path)
+        {
+            return Directory.Exists(path);
+        }
+    }
+}
