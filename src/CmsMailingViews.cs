@@ -1,8 +1,5 @@
 using QuaraNo.Cms.Common;
-using QuaraNo.Cms.Signals.Constants;
 using QuaraNo.Common.Extensions;
-using QuaraNo.Cms.Mailing.Portal;
-using QuaraNo.Cms.Mailing.Constants;
 using QuaraNo.Cms.Validation;
 
 

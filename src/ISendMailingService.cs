@@ -1,26 +1,15 @@
 using Microsoft.Extensions.Logging;
 using QuaraNo.Cms.Mailing.Entities;
-using QuaraNo.Cms.CmsRequestContext;
 using QuaraNo.Cms.Common;
 using QuaraNo.Cms.Mailing.Models;
-using QuaraNo.Cms.Notification;
-using QuaraNo.Cms.NotificationService;
-using QuaraNo.Cms.Tag.Constants;
 using QuaraNo.Orm.Entities;
-using QuaraNo.Orm.HelperClasses;
 using System.Collections.Generic;
 using Willow.Cms.Mvc.Entities;
 using static QuaraNo.Cms.Mailing.SendMailingService;
-using QuaraNo.Orm.Linq;
-using QuaraNo.Cms.Common.Services;
 using QuaraNo.Common.Convert;
 using QuaraNo.Cms.Activities;
-using QuaraNo.Cms.Signals.Services;
-using QuaraNo.Cms.Tag;
 using QuaraNo.Cms.ApiService;
 using QuaraNo.Cms.MonitorExecution;
-using QuaraNo.Common.Configuration;
-using QuaraNo.Cms.Mailing.Models.MediaManager;
 
 namespace QuaraNo.Cms.Mailing
 {

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using QuaraNo.Cms.Mailing.Entities;
 using QuaraNo.Cms.Mailing.Models;
 using QuaraNo.Orm;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuaraNo.Cms.Activities;
-using QuaraNo.Cms.Activities.Entities;
 using QuaraNo.Cms.Mailing.Activities;
 using QuaraNo.Cms.Mailing.Common;
 using QuaraNo.Cms.Mailing.Entities;

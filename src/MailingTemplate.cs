@@ -1,5 +1,4 @@
 using QuaraNo.Cms.Mailing.Entities;
-using QuaraNo.Common.Configuration;
 using System;
 
 namespace QuaraNo.Cms.Mailing

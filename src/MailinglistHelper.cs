@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using QuaraNo.Cms.Common;
 using QuaraNo.Cms.Extensions.RequestContext;
@@ -32,7 +35,7 @@ public class MailinglistHelper
     using EntityHelper entityHelper = EntityHelper.Create();
     EntityProjector<MailingListModel> fromModel =
       EntityProjector<MailingListModel>.CreateFromModel().Set(m => m.MemberCount, MailingMemberFields.Id.Aggregation());
-    Query query = new Query().SetTable<MailingListFields>().AddJoin<CmsDomainEntity>(MailingListFields.Relations.Domain, JoinType.LeftOuterJoin)
+    Query query = new Query().SetTable<MailingListFields>().AddJoin<QuaraNo.Cms.Entities.DomainEntity>(MailingListFields.Relations.Domain, JoinType.LeftOuterJoin)
       .AddJoin<MailingMemberFields>(MailingListFields.Relations.Members, JoinType.LeftOuterJoin,
         MailingMemberFields.State == null | MailingMemberFields.State == eMailingMemberStatus.Confirmed)
       .AddCondition(MailingListFields.FkDomain == requestContext.Domain.Id | MailingListFields.FkDomain == null)

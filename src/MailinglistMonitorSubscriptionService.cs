@@ -1,8 +1,9 @@
+using System;
+using System.Collections.Generic;
 using QuaraNo.Cms.Common;
 using QuaraNo.Cms.Mailing.Entities;
 using QuaraNo.Cms.Mailing.Models;
 using QuaraNo.Cms.Portal.Cards;
-using QuaraNo.Cms.Portal.Cards.Common;
 using QuaraNo.Common.Threading;
 using QuaraNo.Orm;
 using QuaraNo.Orm.Entities;

@@ -7,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using QuaraNo.Cms.Common;
 using QuaraNo.Cms.Logging;
 using QuaraNo.Cms.Portal.Mail;
-using QuaraNo.Common.Formatting;
 using QuaraNo.Orm.Entities;
 using EntityHelper = QuaraNo.Orm.Entities.EntityHelper;
 using AngleSharp.Html.Parser;

@@ -8,7 +8,6 @@ using System.Threading;
 using QuaraNo.Cms.Entities;
 using QuaraNo.Cms.Logging;
 using QuaraNo.Cms.Media;
-using QuaraNo.Cms.Mailing.Custom;
 using QuaraNo.Cms.Mailing.Entities;
 using QuaraNo.Cms.Mailing.Models;
 using QuaraNo.Cms.MonitorExecution;

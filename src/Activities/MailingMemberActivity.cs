@@ -1,20 +1,7 @@
-using QuaraNo.Cms.Calendar;
 using QuaraNo.Cms.Common;
-using QuaraNo.Cms.ContentManager;
-using QuaraNo.Cms.ContentManager.Common;
-using QuaraNo.Cms.Cookies;
 using QuaraNo.Cms.Mailing;
-using QuaraNo.Cms.Messaging;
-using QuaraNo.Cms.Tag;
-using QuaraNo.Orm.DatabaseSpecific;
-using QuaraNo.Orm.Dynamic;
-using QuaraNo.Orm.EntityClasses;
-using QuaraNo.Orm.FactoryClasses;
-using QuaraNo.Orm.HelperClasses;
-using QuaraNo.Orm.Linq;
 using System.Collections.Generic;
 using QuaraNo.Cms.Activities;
-using QuaraNo.Cms.Common.Services;
 
 namespace QuaraNo.Cms.Mailing.Activities
 {

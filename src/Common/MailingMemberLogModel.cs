@@ -1,5 +1,4 @@
 using System;
-using QuaraNo.Cms.Common.Validation;
 using QuaraNo.Cms.Mailing.Entities;
 using QuaraNo.Orm.Entities;
 

@@ -1,5 +1,4 @@
 using QuaraNo.Cms.Models;
-using QuaraNo.Common.Http;
 
 namespace QuaraNo.Cms.Mailing.Controllers
 {

@@ -18,7 +18,6 @@ using QuaraNo.Cms.Portal.Cards;
 using QuaraNo.Cms.Portal.Controllers;
 using QuaraNo.Cms.Portal.Domain;
 using QuaraNo.Cms.Requests;
-using QuaraNo.Cms.Session.Models;
 using QuaraNo.Cms.Signals;
 using QuaraNo.Cms.Signals.Models;
 using QuaraNo.Cms.Mailing.Common.Bee;
@@ -28,7 +27,6 @@ using QuaraNo.Common.Mimetypes;
 using QuaraNo.Common.Convert;
 using QuaraNo.Orm;
 using Microsoft.Extensions.Logging;
-using QuaraNo.Common.Imaging;
 using Microsoft.AspNetCore.WebUtilities;
 using QuaraNo.Cms.OAuthService;
 using Microsoft.AspNetCore.Http.Extensions;
@@ -485,7 +483,7 @@ namespace QuaraNo.Cms.Mailing.Controllers
 		public IActionResult ImportFormData([FromBody]SessionRequestModel model)
 		{
 			var result = this.CreateResponse();
-			var service = this.RequestContext.GetService<Mailing.Common.MailingService>();
+			var service = this.RequestContext.GetService<Mailing.MailingService>();
 			var mailingListsCache = service.CacheMailingListsNoValidation;
 			var mailingLists = service.CacheMailingLists;
 			result.Succes = true;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using QuaraNo.Cms.ApiServices;
 using QuaraNo.Cms.Common;
 using QuaraNo.Cms.Common.Entities;
-using QuaraNo.Cms.Common.Entities.Extensions;
 using QuaraNo.Orm.Entities;
 using QuaraNo.Cms.Mailing.Entities;
 using QuaraNo.Cms.Mailing.Models;
@@ -14,7 +12,6 @@ using System.Linq;
 using QuaraNo.Cms.OAuthServices.Common;
 using QuaraNo.Orm;
 using QuaraNo.Cms.Extensions.RequestContext;
-using QuaraNo.Cms.ApiService.Attributes;
 
 namespace QuaraNo.Cms.Mailing.Controllers
 {

@@ -1,7 +1,4 @@
 using QuaraNo.Cms.Mailing.Entities;
-using QuaraNo.Common.Formatting;
-using QuaraNo.Cms.NotificationService;
-using QuaraNo.Orm.EntitySchema;
 using QuaraNo.Orm.Entities;
 using System;
 using System.ComponentModel.DataAnnotations;

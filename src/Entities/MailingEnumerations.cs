@@ -1,10 +1,6 @@
 using QuaraNo.Common;
-using QuaraNo.Orm.SelfServicing;
-using QuaraNo.Orm.EntityClasses;
-using QuaraNo.Orm.FactoryClasses;
 using System;
 using QuaraNo.Orm.Entities;
-using QuaraNo.Orm.Linq;
 
 namespace QuaraNo.Cms.Mailing.Entities
 {

@@ -1,11 +1,5 @@
-using Entities.FactoryClasses;
 using Willow.Cms.Mvc.Entities;
-using QuaraNo.Orm.DatabaseSpecific;
-using QuaraNo.Orm.EntityClasses;
-using QuaraNo.Orm.FactoryClasses;
-using QuaraNo.Orm.HelperClasses;
 using QuaraNo.Orm.Entities;
-using QuaraNo.Orm.Linq;
 using System;
 
 namespace QuaraNo.Cms.Mailing.Entities

@@ -1,6 +1,5 @@
 using System;
 using QuaraNo.Orm.Entities;
-using QuaraNo.Orm.Data.Sql;
 using QuaraNo.Common.Extensions;
 using QuaraNo.Cms.Entities;
 using QuaraNo.Cms.OAuthService.Common.Entities;

@@ -1,6 +1,5 @@
 using System;
 using QuaraNo.Orm.Entities;
-using QuaraNo.Orm.Validators.Attributes;
 
 namespace QuaraNo.Cms.Mailing.Entities
 {

@@ -1,7 +1,5 @@
 using System;
 using QuaraNo.Orm.Entities;
-using QuaraNo.Orm.Data.Sql;
-using QuaraNo.Orm.Validators.Attributes;
 using QuaraNo.Common.Extensions;
 using QuaraNo.Cms.Entities;
 

@@ -1,5 +1,4 @@
 using System;
-using QuaraNo.Orm.Validators.Attributes;
 using QuaraNo.Orm.Entities;
 
 namespace QuaraNo.Cms.Mailing.Entities

@@ -3,8 +3,6 @@ namespace QuaraNo.Cms.Mailing.Entities
 
 	using System;
 	using QuaraNo.Orm.Entities;
-	using QuaraNo.Cms.Entities.FieldCheckModels;
-	using QuaraNo.Cms.Mailing.Mvc.Validators;
 
 	
 	/// <summary>

@@ -1,6 +1,4 @@
 using System;
-using QuaraNo.Cms.Entities.FieldCheckModels;
-using QuaraNo.Cms.Mailing.Mvc.Validators;
 using QuaraNo.Orm.Entities;
 
 namespace QuaraNo.Cms.Mailing.Entities

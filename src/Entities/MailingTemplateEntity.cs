@@ -1,9 +1,6 @@
 using System;
 using QuaraNo.Orm;
-using QuaraNo.Orm.Command;
-using QuaraNo.Orm.Dialect;
 using QuaraNo.Orm.Entities;
-using QuaraNo.Orm.Query;
 
 namespace QuaraNo.Cms.Mailing.Entities
 {

@@ -1,8 +1,5 @@
 using QuaraNo.Orm;
-using QuaraNo.Orm.Command;
-using QuaraNo.Orm.Dialect;
 using QuaraNo.Orm.Entities;
-using QuaraNo.Orm.Query;
 
 namespace QuaraNo.Cms.Mailing.Entities
 {
