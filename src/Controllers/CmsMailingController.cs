@@ -110,6 +110,15 @@ namespace QuaraNo.Cms.Mailing.Controllers
 			return this.View("~/Mailing/Views/CmsMailing/Confirm.cshtml");
 		}
 
+		[AuthorizationRequired(false), Route("mailing/Unsubscribe/{id}")]
+		public IActionResult Unsubscribe(string id)
+		{
+			var sendlog = this.MailingService.Validate(this.RequestContext.EncryptedKey().DecryptObject<UnsubscribeModel>(id));
+			if (!sendlog.Exists()) throw new PageNotFoundException();
+			this.MailingService.Unsubscribe(sendlog, null);
+			return this.View("~/Mailing/Views/CmsMailing/Unsubscribe.cshtml");
+		}
+
 		[PortalNode(Name = "Mailing", Tabgroup = "Mailing", Order = 1, Hide = false, Icon = FancyButtonIcon.Mailing)]
 		public IActionResult Mailing()
 		{

@@ -1,5 +1,5 @@
-// Stand-in for the CMS framework's services (QuaraNo.Cms.*): logging, session, key-value store, application info, SMTP, domains,
-// background execution, e-mail validation, mimetypes, CSS inlining, URL helpers, signals.
+// Stand-in for the CMS framework's services (QuaraNo.Cms.*): logging, session, application info, SMTP, domains,
+// background execution, e-mail validation, URL helpers, signals.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -10,7 +10,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using QuaraNo.Cms.Entities;
 using QuaraNo.Common.Mail;
-using QuaraNo.Common.Mimetypes;
 using QuaraNo.Orm.Entities;
 
 namespace QuaraNo.Cms.Logging
@@ -87,59 +86,10 @@ namespace QuaraNo.Cms.Session
 
 namespace QuaraNo.Cms.Common
 {
-    public class CmsKeyValueStoreHelper
-    {
-        public string Get(string key)
-        {
-            throw new NotImplementedException("issue 7");
-        }
-
-        public void Set(EntityHelper entityHelper, string key, string value)
-        {
-            throw new NotImplementedException("issue 7");
-        }
-    }
-
-    public enum CmsApplicationProfile
-    {
-        Development,
-        Production
-    }
-
-    /// <summary>
-    /// The portal's settings from section "Cms"; Instance is set at startup (FrameworkSeed.Seed).
-    /// </summary>
-    public class CmsApplicationInfo
-    {
-        public static CmsApplicationInfo Instance { get; set; }
-
-        public CmsApplicationProfile ApplicationProfile { get; }
-        public string PrivateStoragePath { get; }
-
-        public CmsApplicationInfo(IConfiguration configuration)
-        {
-            ApplicationProfile = Enum.Parse<CmsApplicationProfile>(configuration["Cms:Profile"] ?? nameof(CmsApplicationProfile.Development));
-            PrivateStoragePath = Path.GetFullPath(Path.Combine(configuration["contentRoot"] ?? "", configuration["Cms:PrivateStoragePath"] ?? "storage"));
-        }
-    }
-
     public interface ISmtpService
     {
         string SendMessage(SmtpSettings settings, string to, string subject, string html);
         string SendMessage(SmtpSettings settings, SmtpMessageModel message);
-    }
-
-    public class SmtpService : ISmtpService
-    {
-        public string SendMessage(SmtpSettings settings, string to, string subject, string html)
-        {
-            throw new NotImplementedException("issue 5");
-        }
-
-        public string SendMessage(SmtpSettings settings, SmtpMessageModel message)
-        {
-            throw new NotImplementedException("issue 5");
-        }
     }
 }
 
@@ -154,30 +104,6 @@ namespace QuaraNo.Cms.Portal.Domain
         {
             using var entityHelper = EntityHelper.Create();
             return entityHelper.FetchCollection<DomainSmtpEntity>(DomainSmtpFields.FkDomain == fkDomain);
-        }
-    }
-}
-
-namespace QuaraNo.Cms.MonitorExecution
-{
-    public class CmsMonitorExecutionTask
-    {
-        public string Identifier { get; set; }
-        public TimeSpan MaxExecutionTime { get; set; }
-        public Action Action { get; set; }
-        public Action<Exception> Error { get; set; }
-    }
-
-    public interface ICmsMonitorExecutionService
-    {
-        void ExecuteAsync(CmsMonitorExecutionTask task);
-    }
-
-    public class CmsMonitorExecutionService : ICmsMonitorExecutionService
-    {
-        public void ExecuteAsync(CmsMonitorExecutionTask task)
-        {
-            throw new NotImplementedException("issue 8");
         }
     }
 }
@@ -198,58 +124,6 @@ namespace QuaraNo.Cms.Validation
         {
             var email = value as string;
             return string.IsNullOrEmpty(email) || new EmailAddressValidation().IsValid(ref email);
-        }
-    }
-}
-
-namespace QuaraNo.Cms.Media
-{
-    public class MimetypeHelper
-    {
-        public FileType FindMimetypeItem(uint? fkMimetype)
-        {
-            throw new NotImplementedException("issue 7");
-        }
-    }
-}
-
-namespace QuaraNo.Cms.Portal.Mail
-{
-    public class SendViewAsMessageService
-    {
-        public string MoveCssInline(string html)
-        {
-            throw new NotImplementedException("issue 7");
-        }
-    }
-
-    public static class MailingUrlHelperExtensions
-    {
-        public static string MailingUrl(this IUrlHelper url, CmsRequestContext requestContext, bool isLocal, string path, GoogleAnalyticsCampagne campaign)
-        {
-            throw new NotImplementedException("issue 8");
-        }
-    }
-}
-
-namespace QuaraNo.Cms.Html
-{
-    public class CssInlineHelper
-    {
-        public string MoveCssInline(string html)
-        {
-            throw new NotImplementedException("issue 7");
-        }
-    }
-}
-
-namespace QuaraNo.Cms.Portal.Links
-{
-    public static class CanonicalUrlHelperExtensions
-    {
-        public static string Canonical(this IUrlHelper url, CmsRequestContext requestContext, string virtualPath, GoogleAnalyticsCampagne campaign)
-        {
-            throw new NotImplementedException("issue 8");
         }
     }
 }

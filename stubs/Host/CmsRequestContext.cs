@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using QuaraNo.Cms.Authentication;
 using QuaraNo.Cms.CSP;
 using QuaraNo.Cms.Entities;
-using QuaraNo.Common.Mail;
 using QuaraNo.Orm.Entities;
 
 namespace QuaraNo.Cms
@@ -131,19 +130,6 @@ namespace QuaraNo.Cms
         }
     }
 
-    public class CmsEncryptedKey
-    {
-        public string EncryptObject(object value)
-        {
-            throw new NotImplementedException("issue 5");
-        }
-
-        public T DecryptObject<T>(string key)
-        {
-            throw new NotImplementedException("issue 5");
-        }
-    }
-
     public static class CmsRequestContextExtensions
     {
         public static T GetService<T>(this CmsRequestContext requestContext)
@@ -164,16 +150,6 @@ namespace QuaraNo.Cms
             return context;
         }
 
-        public static SmtpSettings Smtp(this CmsRequestContext requestContext, EntityHelper entityHelper, uint? fkSmtpProfile)
-        {
-            throw new NotImplementedException("issue 5");
-        }
-
-        public static CmsEncryptedKey EncryptedKey(this CmsRequestContext requestContext)
-        {
-            throw new NotImplementedException("issue 5");
-        }
-
         public static ContentSecurityPolicyDirective ContentSecurityPolicy(this CmsRequestContext requestContext)
         {
             return requestContext.ContentSecurityPolicyDirective;
@@ -190,9 +166,11 @@ namespace QuaraNo.Cms.Extensions.RequestContext
             return (requestContext.Roles & CmsAuthorizationRoles.Admin) != 0;
         }
 
+        /// <summary>Whether the account holds the authorization (cms_account_authorization).</summary>
         public static bool IsAuthorized(this CmsRequestContext requestContext, uint fkAuthorization)
         {
-            throw new NotImplementedException("issue 9");
+            using var helper = EntityHelper.Create();
+            return requestContext.Account != null && helper.Count<AccountAuthorizationEntity>(AccountAuthorizationFields.FkAccount == requestContext.Account.Id & AccountAuthorizationFields.FkAuthorization == fkAuthorization) > 0;
         }
 
         public static List<DomainEntity> DomainCache(this CmsRequestContext requestContext)
@@ -231,32 +209,6 @@ namespace QuaraNo.Cms.Html
         public static void RegisterScript(this IHtmlHelper htmlHelper, string src)
         {
             htmlHelper.RequestContext().Scripts.Add(src);
-        }
-    }
-}
-
-namespace QuaraNo.Cms.CSP
-{
-    /// <summary>The request's content security policy, per directive.</summary>
-    public class ContentSecurityPolicyDirective
-    {
-        public ContentSecurityPolicy ConnectSrc { get; set; }
-
-        public ContentSecurityPolicy FrameSrc { get; set; }
-
-        public ContentSecurityPolicy ScriptSrc { get; set; }
-    }
-
-    public class ContentSecurityPolicy
-    {
-        public List<string> Domains { get; } = new List<string>();
-
-        public bool UnsafeInline { get; set; }
-
-        public void AddDomain(string domain)
-        {
-            if (!this.Domains.Contains(domain))
-                this.Domains.Add(domain);
         }
     }
 }
