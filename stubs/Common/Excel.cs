@@ -1,7 +1,10 @@
-// Stand-in for the CMS common library's data files (QuaraNo.IO) and its Excel reader (QuaraNo.IO.Excel).
+// Stand-in for the CMS common library's data files (QuaraNo.IO) and its Excel reader (QuaraNo.IO.Excel), over ExcelDataReader.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using ExcelDataReader;
 using QuaraNo.Common.Mimetypes;
 
 namespace QuaraNo.IO
@@ -24,6 +27,12 @@ namespace QuaraNo.IO.Excel
 {
     public class ExcelFile : QuaraNo.IO.iWillowDataFile
     {
+        // ExcelDataReader reads the code pages of .xls files through this provider.
+        static ExcelFile()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         public ExcelFile(FileType fileType)
         {
             FileType = fileType;
@@ -34,16 +43,53 @@ namespace QuaraNo.IO.Excel
         public string Filename { get; set; }
 
         // Number of rows of the first sheet.
-        public int Count => throw new NotImplementedException("issue 6");
+        public int Count
+        {
+            get
+            {
+                using (var stream = File.OpenRead(Filename))
+                using (var reader = OpenReader(stream))
+                    return reader.RowCount;
+            }
+        }
 
+        // The rows of the first sheet; each record holds as many fields as the sheet has columns.
         public IEnumerator<QuaraNo.IO.iWillowDataCollectionRecord> GetEnumerator()
         {
-            throw new NotImplementedException("issue 6");
+            using (var stream = File.OpenRead(Filename))
+            using (var reader = OpenReader(stream))
+            {
+                while (reader.Read())
+                {
+                    var fields = new object[reader.FieldCount];
+                    for (var i = 0; i < fields.Length; i++)
+                        fields[i] = reader.GetValue(i);
+                    yield return new Record(fields);
+                }
+            }
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
+        }
+
+        private IExcelDataReader OpenReader(Stream stream)
+        {
+            return FileType.eMimeType == eMimeType.xls ? ExcelReaderFactory.CreateBinaryReader(stream) : ExcelReaderFactory.CreateOpenXmlReader(stream);
+        }
+
+        private class Record : QuaraNo.IO.iWillowDataCollectionRecord
+        {
+            public Record(object[] fields)
+            {
+                Fields = fields;
+            }
+
+            // A column past the row's end is an empty cell.
+            public object this[int index] => index < Fields.Count ? Fields[index] : null;
+
+            public IList<object> Fields { get; }
         }
     }
 }
