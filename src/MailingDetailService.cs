@@ -246,7 +246,7 @@ public class MailingDetailService
     private void StoreEntityFile(MailingTemplateFilesEntity entity, FileInfo tempFile)
     {
         var outputPath = this.AttachmentPath(entity);
-        // The directory is checked, not created; a missing folder throws.
+        // DirectoryExists makes a missing folder; one that can't be made throws.
         if (PathHelpers.DirectoryExists(Path.GetDirectoryName(outputPath)) == false)
         {
             throw new Exception("Can't create path " + Path.GetDirectoryName(outputPath));

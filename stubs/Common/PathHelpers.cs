@@ -11,9 +11,10 @@ namespace QuaraNo.Common.IO
             return Path.GetFullPath(Path.Combine(parts));
         }
 
+        // Makes the directory when it is missing (its caller reports "Can't create path" on false).
         public static bool DirectoryExists(string path)
         {
-            return Directory.Exists(path);
+            return Directory.CreateDirectory(path).Exists;
         }
     }
 }
