@@ -212,8 +212,8 @@ public class SendMailingThreadService
                     // the run.
                     httpContextAccessor.HttpContext = null; // To be sure
 
-                    // A duplicate throws inside this call and so ends up counted as Failed and
-                    // logged with state Failed.
+                    // A duplicate throws inside this call and so ends up counted as Failed; its
+                    // log keeps state Duplicate.
                     if (this.RenderAndSendMessage(localRequestContext, mailingLog, list, this.MailingMessage, member, isDuplicate))
                     {
                         cntSend++;
@@ -230,7 +230,7 @@ public class SendMailingThreadService
                 }
                 cntFailed++;
                 ApplicationLogging.Log("SendMailing", ex);
-                mailingLog.State = MailingLogState.Failed;
+                mailingLog.State = isDuplicate ? MailingLogState.Duplicate : MailingLogState.Failed;
             }
 
             // A send log that can't be saved stops the whole run, leaving the message in Sending.
