@@ -2,6 +2,7 @@
 using Microsoft.Extensions.Configuration;
 using QuaraNo.Cms.Common;
 using QuaraNo.Cms.Entities;
+using QuaraNo.Cms.OAuthService.Common.Entities;
 using QuaraNo.Orm.Entities;
 
 namespace QuaraNo.Cms.Portal
@@ -9,7 +10,8 @@ namespace QuaraNo.Cms.Portal
     public static class FrameworkSeed
     {
         /// <summary>
-        /// Each table is filled only when it is empty: one domain with its DNS name and one SMTP profile, and the account.
+        /// Each table is filled only when it is empty: one domain with its DNS name and one SMTP profile, the account,
+        /// the address book it holds, and one OAuth app with its scope.
         /// </summary>
         public static void Seed(IConfiguration configuration)
         {
@@ -47,6 +49,24 @@ namespace QuaraNo.Cms.Portal
             if (entityHelper.Count(new Query().SetTable(AccountFields.Table)) == 0)
             {
                 new AccountEntity { Name = cms["Account:Name"], Email = cms["Account:Email"], Roles = cms["Account:Roles"] }.Save(entityHelper);
+            }
+
+            // The address book, held by the settings' account; the OAuth app with its scope.
+            var account = entityHelper.FetchEntity<AccountEntity>(AccountFields.Email == cms["Account:Email"]);
+            if (account != null && entityHelper.Count(new Query().SetTable(AuthorizationFields.Table)) == 0)
+            {
+                var addressBook = new AuthorizationEntity { Label = cms["AddressBook"], AuthorizationType = AuthorizationType.Adressbook };
+                addressBook.Save(entityHelper);
+                new AccountAuthorizationEntity { FkAccount = account.Id, FkAuthorization = addressBook.Id }.Save(entityHelper);
+            }
+
+            if (entityHelper.Count(new Query().SetTable(OauthAppFields.Table)) == 0)
+            {
+                var app = new OauthAppEntity { Label = cms["OAuthApp:Label"], Description = cms["OAuthApp:Description"], Active = true };
+                app.Save(entityHelper);
+                var scope = new OauthScopeEntity { Scope = cms["OAuthApp:Scope"] };
+                scope.Save(entityHelper);
+                new OauthAppScopeEntity { FkOauthApp = app.Id, FkOauthScope = scope.Id }.Save(entityHelper);
             }
 
             entityHelper.Commit();

@@ -248,5 +248,71 @@ namespace QuaraNo.Cms.OAuthService.Common.Entities
             get { return GetValue<uint>(OauthTokenFields.Id.Field); }
             set { this[OauthTokenFields.Id.Field] = value; }
         }
+
+        public uint? FkOauthApp
+        {
+            get { return GetValue<uint?>(OauthTokenFields.FkOauthApp.Field); }
+            set { this[OauthTokenFields.FkOauthApp.Field] = value; }
+        }
+
+        public uint? FkAccount
+        {
+            get { return GetValue<uint?>(OauthTokenFields.FkAccount.Field); }
+            set { this[OauthTokenFields.FkAccount.Field] = value; }
+        }
+
+        public OauthTokenAccessType? AccessType
+        {
+            get { return GetValue<OauthTokenAccessType?>(OauthTokenFields.AccessType.Field); }
+            set { this[OauthTokenFields.AccessType.Field] = value; }
+        }
+
+        public string AccessToken
+        {
+            get { return GetValue<string>(OauthTokenFields.AccessToken.Field); }
+            set { this[OauthTokenFields.AccessToken.Field] = value; }
+        }
+
+        public DateTime? DateValidTill
+        {
+            get { return GetValue<DateTime?>(OauthTokenFields.DateValidTill.Field); }
+            set { this[OauthTokenFields.DateValidTill.Field] = value; }
+        }
+    }
+
+    public class OauthScopeEntity : EntityBase
+    {
+        public OauthScopeEntity() : base(OauthScopeFields.Table)
+        { }
+
+        public uint Id
+        {
+            get { return GetValue<uint>(OauthScopeFields.Id.Field); }
+            set { this[OauthScopeFields.Id.Field] = value; }
+        }
+
+        public string Scope
+        {
+            get { return GetValue<string>(OauthScopeFields.Scope.Field); }
+            set { this[OauthScopeFields.Scope.Field] = value; }
+        }
+    }
+
+    public class OauthAppScopeEntity : EntityBase
+    {
+        public OauthAppScopeEntity() : base(OauthAppScopeFields.Table)
+        { }
+
+        public uint? FkOauthApp
+        {
+            get { return GetValue<uint?>(OauthAppScopeFields.FkOauthApp.Field); }
+            set { this[OauthAppScopeFields.FkOauthApp.Field] = value; }
+        }
+
+        public uint? FkOauthScope
+        {
+            get { return GetValue<uint?>(OauthAppScopeFields.FkOauthScope.Field); }
+            set { this[OauthAppScopeFields.FkOauthScope.Field] = value; }
+        }
     }
 }
