@@ -239,7 +239,7 @@ namespace QuaraNo.Cms.Mailing
                 // Member update events are raised only when SyncMember reported changes.
                 if (changes)
                 {
-                    MailingListEvents.MemberUpdate(mailingList.Id, model.Id.Value);
+                    entityHelper.OnCommitSuccesfull += () => MailingListEvents.MemberUpdate(mailingList.Id, model.Id.Value);
                 }
 
                 entityHelper.Commit();
@@ -284,7 +284,7 @@ namespace QuaraNo.Cms.Mailing
                     member.DateModified = DateTime.Now;
                     member.Save(entityHelper);
 
-                    MailingListEvents.MemberUpdate(member.FkMailinglist, member.Id);
+                    entityHelper.OnCommitSuccesfull += () => MailingListEvents.MemberUpdate(member.FkMailinglist, member.Id);
                 }
 
                 entityHelper.Commit();

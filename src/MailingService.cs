@@ -248,7 +248,7 @@ namespace QuaraNo.Cms.Mailing
                 SendConfirmationIfRequired(requestContext, entityHelper, mailingList, model, activity);
 
                 if (model.Id.HasValue)
-                    MailingListEvents.MemberUpdate(mailingList.Id, model.Id.Value);
+                    entityHelper.OnCommitSuccesfull += () => MailingListEvents.MemberUpdate(mailingList.Id, model.Id.Value);
             }
             catch (Exception e)
             {

@@ -43,6 +43,7 @@ namespace QuaraNo.Cms.Mailing
         {
             // No mailing-specific middleware; the pipeline is the portal base's.
             base.Configure(app, env, loggerFactory);
+            app.ApplicationServices.GetRequiredService<MailingListEvents>().OnMemberUpdate += app.ApplicationServices.GetRequiredService<MailinglistMonitorSubscriptionService>().MailingMemberUpdate;
         }
 
     }

@@ -8,6 +8,7 @@ using QuaraNo.Cms.Media;
 using QuaraNo.Cms.MonitorExecution;
 using QuaraNo.Cms.Portal.Domain;
 using QuaraNo.Cms.Session;
+using QuaraNo.Cms.Threading;
 using QuaraNo.Cms.TrackMutations;
 using QuaraNo.Common.Threading;
 using QuaraNo.Orm.Entities;
@@ -30,6 +31,7 @@ namespace QuaraNo.Cms.Portal
             services.AddSingleton<MimetypeHelper>();
             services.AddSingleton(typeof(EntityCollectionCache<>));
             services.AddSingleton(typeof(ILock<,>), typeof(KeyedLock<,>));
+            services.AddHostedService(sp => new CmsSchedular(sp, services));
             return services;
         }
     }
