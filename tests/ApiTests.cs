@@ -34,7 +34,7 @@ namespace QuaraNo.Cms.Mailing.Tests
             list["Validation"] = doubleOpt ? 2 : 1;
             list["FkDomainSmtpProfile"] = form.GetProperty("DomainSmtp")[0].GetProperty("Id").GetUInt32();
             list["FkAuthorization"] = addressBook ? form.GetProperty("AddressBooks")[0].GetProperty("Id").GetUInt32() : null;
-            return (await this.portal.Post("MailingListSave", list)).GetProperty("Data").GetProperty("Id").GetUInt32();
+            return await this.portal.SaveList(list);
         }
 
         private async Task<HttpResponseMessage> AddApp(uint list)

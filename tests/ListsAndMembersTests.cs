@@ -21,7 +21,7 @@ namespace QuaraNo.Cms.Mailing.Tests
 
         private async Task<uint> NewList(string label, int validation = 1)
         {
-            return (await this.Data("MailingListSave", new { Label = label + this.u, Validation = validation, UnsubscribeTemplate = "~/mailing/Unsubscribe/{0}" })).GetProperty("Id").GetUInt32();
+            return await this.portal.SaveList(new { Label = label + this.u, Validation = validation, UnsubscribeTemplate = "~/mailing/Unsubscribe/{0}" });
         }
 
         private async Task<uint> NewMember(uint list, string name, string email, params string[] tags)
@@ -31,7 +31,7 @@ namespace QuaraNo.Cms.Mailing.Tests
 
         private Task<JsonElement> Unsubscribe(uint id) => this.portal.Post("MailingMemberUnsubscribe", new { Id = id, Name = "N", Email = "n@example.com", Aanhef = "A" });
 
-        private async Task<JsonElement> Data(string action, object body) => (await this.portal.Post(action, body)).GetProperty("Data");
+        private Task<JsonElement> Data(string action, object body) => this.portal.Data(action, body);
 
         private async Task<uint[]> Ids(string action, object body) => Ids(await this.portal.Post(action, body));
 

@@ -21,14 +21,13 @@ namespace QuaraNo.Cms.Mailing.Tests
 
         private async Task<uint> NewList(string label, bool monitor)
         {
-            var answer = await this.portal.Post("MailingListSave", new
+            return await this.portal.SaveList(new
             {
                 Label = label,
                 Validation = (int)eMailinglistValidation.NoValidation,
                 MonitorSubscriptions = monitor,
                 UnsubscribeTemplate = "~/mailing/Unsubscribe/{0}"
             });
-            return answer.GetProperty("Data").GetProperty("Id").GetUInt32();
         }
 
         /// <summary>Adds a member as the API does: no salutation.</summary>

@@ -35,7 +35,7 @@ namespace QuaraNo.Cms.Mailing.Tests
             list["Label"] = label + this.u;
             list["Validation"] = 2;
             list["FkDomainSmtpProfile"] = fresh.GetProperty("FormData").GetProperty("DomainSmtp")[0].GetProperty("Id").GetUInt32();
-            return (await this.portal.Post("MailingListSave", list)).GetProperty("Data").GetProperty("Id").GetUInt32();
+            return await this.portal.SaveList(list);
         }
 
         /// <summary>Saves a new member on the list and answers its id and the HTML body of the opt-in mail sent to it.</summary>

@@ -53,6 +53,18 @@ namespace QuaraNo.Cms.Mailing.Tests
             Assert.True(response.IsSuccessStatusCode, action + ": " + (int)response.StatusCode + " " + text);
             return JsonDocument.Parse(text).RootElement;
         }
+
+        /// <summary>Posts to a CmsMailing action and answers the Data of its JSON answer.</summary>
+        public async Task<JsonElement> Data(string action, object body)
+        {
+            return (await this.Post(action, body)).GetProperty("Data");
+        }
+
+        /// <summary>Saves a mailing list through MailingListSave and answers its id.</summary>
+        public async Task<uint> SaveList(object list)
+        {
+            return (await this.Data("MailingListSave", list)).GetProperty("Id").GetUInt32();
+        }
     }
 
     [CollectionDefinition("Portal")]

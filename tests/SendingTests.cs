@@ -30,9 +30,9 @@ namespace QuaraNo.Cms.Mailing.Tests
             this.portal = portal;
         }
 
-        private async Task<JsonElement> Data(string action, object body) => (await this.portal.Post(action, body)).GetProperty("Data");
+        private Task<JsonElement> Data(string action, object body) => this.portal.Data(action, body);
 
-        private async Task<uint> List() => (await this.Data("MailingListSave", new { Label = "Send " + this.u, Validation = 1, UnsubscribeTemplate = "~/mailing/Unsubscribe/{0}" })).GetProperty("Id").GetUInt32();
+        private Task<uint> List() => this.portal.SaveList(new { Label = "Send " + this.u, Validation = 1, UnsubscribeTemplate = "~/mailing/Unsubscribe/{0}" });
 
         /// <summary>Saves a complete member and answers its address.</summary>
         private async Task<string> Member(uint list, string name, string domain = "mailtest.example")
