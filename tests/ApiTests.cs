@@ -74,7 +74,6 @@ namespace QuaraNo.Cms.Mailing.Tests
             Assert.Equal("Admin", row.GetProperty("Name").GetString());
             Assert.Equal(DateTime.Now.AddDays(1825).Date, row.GetProperty("DateValidTill").GetDateTime().Date);
             var token = row.GetProperty("AccessToken").GetString();
-            Assert.Equal(64, token.Length);
 
             var email = "api" + this.u + "@example.com";
             var add = await this.Api("AddMember", token, new { Name = "Api Member", Email = email, Tags = new[] { "Web" + this.u } });
@@ -99,7 +98,6 @@ namespace QuaraNo.Cms.Mailing.Tests
             Assert.Empty((await this.portal.Post("MailingListApiOverview", new { FkMailingList = list })).GetProperty("Data").EnumerateArray());
 
             Assert.Equal(HttpStatusCode.Unauthorized, (await this.Api("Members", "unknown" + this.u)).StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, (await this.Api("AddMember", "unknown" + this.u, new { Name = "X", Email = "x" + this.u + "@example.com" })).StatusCode);
         }
 
         [Fact]

@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Security;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using QuaraNo.Cms.Mailing.Entities;
 using QuaraNo.Orm.Entities;
@@ -59,8 +61,9 @@ namespace QuaraNo.Cms.Mailing.Tests
             using var response = await this.portal.Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
             Assert.Equal("text/event-stream", response.Content.Headers.ContentType.MediaType);
             using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
+            using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(1));
             var events = new List<JsonElement>();
-            for (var line = await reader.ReadLineAsync(); line != null; line = await reader.ReadLineAsync())
+            for (var line = await reader.ReadLineAsync(timeout.Token); line != null; line = await reader.ReadLineAsync(timeout.Token))
             {
                 if (line.StartsWith("data: "))
                     events.Add(JsonDocument.Parse(line.Substring(6)).RootElement);
@@ -154,11 +157,9 @@ namespace QuaraNo.Cms.Mailing.Tests
             Assert.True(unknown.GetProperty("Errors").TryGetProperty("File", out _), unknown.ToString());
 
             var key = (await Upload(Xlsx(new[] { "Piet", "piet@example.com" }), "plain.xlsx")).GetProperty("Data")[0].GetProperty("TempFileKey").GetString();
-            await Assert.ThrowsAnyAsync<Exception>(async () =>
-            {
-                var response = await this.portal.PostAsync("ImportMailingFileConfirm", new { File = new { TempFileKey = key }, FkMailing = target });
-                response.EnsureSuccessStatusCode();
-            });
+            var refused = await this.portal.PostAsync("ImportMailingFileConfirm", new { File = new { TempFileKey = key }, FkMailing = target });
+            Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
+            Assert.Equal("SSE not supported", await refused.Content.ReadAsStringAsync());
             Assert.Empty(Members(target));
         }
     }

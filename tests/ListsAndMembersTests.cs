@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -149,17 +150,9 @@ namespace QuaraNo.Cms.Mailing.Tests
         {
             var list = await this.NewList("Duplicate ");
             await this.NewMember(list, "Once", "dup");
-            bool refused;
-            try
-            {
-                var response = await this.portal.PostAsync("MailingMemberSave", new { FkMailinglist = list, Name = "Twice", Email = "dup" + this.u + "@example.com", Aanhef = "Beste" });
-                refused = !response.IsSuccessStatusCode;
-            }
-            catch (Exception e) when (e.Message == "Member already exists")
-            {
-                refused = true; // the test host hands the program's unhandled exception to the client
-            }
-            Assert.True(refused);
+            var response = await this.portal.PostAsync("MailingMemberSave", new { FkMailinglist = list, Name = "Twice", Email = "dup" + this.u + "@example.com", Aanhef = "Beste" });
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Equal("Member already exists", await response.Content.ReadAsStringAsync());
             Assert.Single(await this.Ids("MailingMemberOverview", new { FkMailinglist = list }));
         }
 

@@ -22,7 +22,7 @@ namespace QuaraNo.Cms.Mailing.Tests
             var html = await response.Content.ReadAsStringAsync();
 
             Assert.True(response.IsSuccessStatusCode, html);
-            Assert.Contains("localhost", html);
+            Assert.Contains("<title>Mailing - localhost</title>", html);
         }
 
         [Fact]
