@@ -7,6 +7,30 @@ using QuaraNo.Orm.Entities;
 
 namespace QuaraNo.Cms.Activities
 {
+    public interface iActivity
+    {
+        uint? Id { get; }
+    }
+
+    /// <summary>
+    /// Names the activity type under which its rows are stored.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class ActivityLabelAttribute : Attribute
+    {
+        public string Label { get; }
+
+        public ActivityLabelAttribute(string label)
+        {
+            Label = label;
+        }
+    }
+
+    public interface ICmsActivitiesService
+    {
+        T FetchById<T>(EntityHelper entityHelper, uint? id) where T : ActivityBase<T>;
+    }
+
     public abstract class ActivityBase<T> : iActivity where T : ActivityBase<T>
     {
         [JsonIgnore]

@@ -24,7 +24,7 @@ namespace QuaraNo.Cms.Portal
             services.AddSingleton<ICmsActivitiesService, CmsActivitiesService>();
             services.AddSingleton<MutationLoggerHelper>();
             services.AddSingleton<CmsKeyValueStoreHelper>();
-            services.AddSingleton(sp => CmsApplicationInfo.Instance ?? (CmsApplicationInfo.Instance = new CmsApplicationInfo(sp.GetRequiredService<IConfiguration>())));
+            services.AddSingleton(sp => CmsApplicationInfo.Instance);
             services.AddSingleton<ISmtpService, SmtpService>();
             services.AddSingleton<DomainHelper>();
             services.AddSingleton<ICmsMonitorExecutionService, CmsMonitorExecutionService>();

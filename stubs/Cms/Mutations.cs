@@ -6,6 +6,10 @@ using QuaraNo.Orm.Entities;
 
 namespace QuaraNo.Cms.TrackMutations
 {
+    public class MutationLoggerHelper
+    {
+    }
+
     public class DefaultMutationHandler<T>
     {
         public readonly MutationLoggerHelper LoggerHelper;
@@ -92,5 +96,14 @@ namespace QuaraNo.Cms.TrackMutations
             get { return GetValue<DateTime?>(MutationFields.DateCreated); }
             set { this[MutationFields.DateCreated] = value; }
         }
+    }
+}
+
+namespace QuaraNo.Cms.Common
+{
+    public enum TypeOfMutation
+    {
+        Update,
+        Delete
     }
 }

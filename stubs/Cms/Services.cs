@@ -1,5 +1,5 @@
-// Stand-in for the CMS framework's services (QuaraNo.Cms.*): logging, session, application info, SMTP, domains,
-// background execution, e-mail validation, URL helpers, signals.
+// Stand-in for the CMS framework's services (QuaraNo.Cms.*): logging, session, the SMTP contract, domains,
+// e-mail validation, signals.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using QuaraNo.Cms.Authentication;
 using QuaraNo.Cms.CSP;
 using QuaraNo.Cms.Entities;
+using QuaraNo.Cms.Session;
 using QuaraNo.Orm.Entities;
 
 namespace QuaraNo.Cms
@@ -65,11 +66,8 @@ namespace QuaraNo.Cms
             {
                 if (this.account == null)
                 {
-                    using (var helper = EntityHelper.Create())
-                    {
-                        var entity = helper.FetchEntity<AccountEntity>(AccountFields.Email == this.configuration["Cms:Account:Email"]);
-                        this.account = entity.Exists() ? entity : null;
-                    }
+                    var entity = this.Services.GetRequiredService<ISessionHelper>().SessionProvider.SystemAccount;
+                    this.account = entity.Exists() ? entity : null;
                 }
                 return this.account;
             }

@@ -172,13 +172,7 @@ namespace QuaraNo.Orm.Entities
         /// <summary>Trims the value and cuts it to the field's length.</summary>
         public static string NormalizeResponse(this string value, iEntityField field)
         {
-            if (value == null)
-            {
-                return null;
-            }
-            value = value.Trim();
-            var length = ((EntityField)field).Length;
-            return length > 0 && value.Length > length ? value.Substring(0, length) : value;
+            return value?.Trim().Max(field);
         }
     }
 
