@@ -58,6 +58,8 @@ namespace QuaraNo.Cms.Mailing.Tests
             Assert.Equal("Mailinglist name & salutation update required", card.Title);
             Assert.Equal("The mailinglist Monitor events has 1 record(s) that require an update", card.Text);
             Assert.Equal("~/CmsMailing/MailingMembers", card.Url);
+            var page = await this.portal.Client.GetAsync(card.Url.TrimStart('~'));
+            Assert.True(page.IsSuccessStatusCode, card.Url);
 
             // A second member updates the list's one open card.
             var second = this.AddMember(list, "monitor.second@example.com");

@@ -371,6 +371,12 @@ namespace QuaraNo.Cms.Mailing.Controllers
 			return this.View("~/Mailing/Views/CmsMailing/MailingList.cshtml");
 		}
 
+		[PortalNode(Name = "Members", Tabgroup = "Mailing", Order = 3, Hide = true)]
+		public IActionResult MailingMembers()
+		{
+			return this.View(CmsMailingViews.MailingMembers);
+		}
+
 		[AjaxRequest, SessionUpdate, SessionRequestValidator]
 		public IActionResult MailingListOverview([FromBody] Models.MailingAutoloadModel pager)
 		{
