@@ -157,9 +157,8 @@ public class MailingDetailService
             entityHelper.Commit();
         }
 
-        // Reloads through a fresh helper, so the result comes from a separate connection rather
-        // than this transaction.
-        return this.GetDetails(requestContext, templateEntity.Id);
+        // Reloads through the same helper, so a caller's open transaction shows its own changes.
+        return this.GetDetails(entityHelper, requestContext, templateEntity.Id);
     }
 
     /// <summary>

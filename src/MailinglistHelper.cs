@@ -141,6 +141,9 @@ public class MailinglistHelper
     {
       DateCreated = DateTime.Now, FkAccountOwner = requestContext.Account.Id.Value
     };
+    // Non-admins only change the lists their overview shows: those of the current domain or of none.
+    if (!isAdmin && !entity.IsNew && entity.FkDomain != null && entity.FkDomain != requestContext.Domain.Id)
+      throw new Exception("Invalid mailing list");
     // The validation mode is fixed at creation and later saves ignore the model's value; a new
     // list with no Validation value throws.
     if (entity.IsNew)

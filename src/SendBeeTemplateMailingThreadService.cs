@@ -31,24 +31,25 @@ public class SendBeeTemplateMailingThreadService : SendMailingThreadService
         Settings = settings;
     }
 
-    private string templateHtml = null;
+    private Tuple<uint, string> templateHtml = null;
     /// <summary>
-    /// Loads the template HTML once per service instance and reuses it for every recipient; a
-    /// different template on a later message is not reloaded.
+    /// Loads the template HTML once per template and reuses it for every recipient; a message with
+    /// another template loads that one. The id and HTML are kept as one pair, so threads never mix them.
     /// </summary>
     public override string RenderHtml(CmsRequestContext requestContext, MailingSendlogEntity entity, MailingListEntity mailingList, MailingMessageEntity mailingMessage)
     {
-        if (templateHtml == null)
+        // A message without a template stops rendering here rather than sending an empty mail.
+        var templateId = mailingMessage.FkTemplate ?? throw new Exception("Missing template");
+        var template = templateHtml;
+        if (template == null || template.Item1 != templateId)
         {
-            // A message without a template stops rendering here rather than sending an empty mail.
-            var templateId = mailingMessage.FkTemplate ?? throw new Exception("Missing template");
             using (var helper = EntityHelper.Create())
             {
-                templateHtml = helper.FetchEntity<Willow.Cms.Mvc.Entities.MailingBeeTemplateEntity>(Willow.Cms.Mvc.Entities.MailingBeeTemplateFields.Id == templateId)?.HtmlTemplate;
+                templateHtml = template = Tuple.Create(templateId, helper.FetchEntity<Willow.Cms.Mvc.Entities.MailingBeeTemplateEntity>(Willow.Cms.Mvc.Entities.MailingBeeTemplateFields.Id == templateId)?.HtmlTemplate);
             }
         }
 
-        var mailHtml = new StringBuilder(templateHtml);
+        var mailHtml = new StringBuilder(template.Item2);
 
         if (!string.IsNullOrEmpty(entity.UnsubscribeUrl))
         {
@@ -59,9 +60,8 @@ public class SendBeeTemplateMailingThreadService : SendMailingThreadService
             mailHtml.Replace(Settings.UnsubscribeTemplate, unsubscribeUrl);
         }
 
-        // Placeholders are replaced as plain text before parsing, so the greeting lands unescaped
-        // in the markup.
-        mailHtml.Replace(Settings.SalutationTemplate, entity.Aanhef);
+        // Placeholders are replaced before parsing, so the greeting is HTML-encoded to stay text.
+        mailHtml.Replace(Settings.SalutationTemplate, System.Net.WebUtility.HtmlEncode(entity.Aanhef));
 
         var parser = new HtmlParser();
         var document = parser.ParseDocument(mailHtml.ToString());

@@ -56,6 +56,20 @@ namespace QuaraNo.Cms.Mailing.Tests
             Assert.Equal(1u, details.GetProperty("FkAccountOwner").GetUInt32());
             Assert.Contains(id, await this.Ids("MailingListOverview", new { }));
 
+            // An editor saves the lists of the current domain, and is refused another domain's list, which stays as it was.
+            var other = new QuaraNo.Cms.Entities.DomainEntity { Name = "lists-" + this.u };
+            using (var helper = EntityHelper.Create())
+                other.Save(helper);
+            var foreign = await this.portal.SaveList(new { Label = "Foreign " + this.u, FkDomain = other.Id, Validation = 1, UnsubscribeTemplate = "x/{0}" });
+            await this.portal.AsEditor(async () =>
+            {
+                Assert.Equal("Job list by editor " + this.u, (await this.Data("MailingListSave", new { Id = id, Label = "Job list by editor " + this.u, Validation = 1, UnsubscribeTemplate = "x/{0}" })).GetProperty("Label").GetString());
+                var refused = await this.portal.PostAsync("MailingListSave", new { Id = foreign, Label = "Taken " + this.u, Validation = 1, UnsubscribeTemplate = "x/{0}" });
+                Assert.Contains("Invalid mailing list", await refused.Content.ReadAsStringAsync());
+            });
+            var kept = await this.Data("MailingListDetails", new { Id = foreign });
+            Assert.Equal(("Foreign " + this.u, other.Id), (kept.GetProperty("Label").GetString(), kept.GetProperty("FkDomain").GetUInt32()));
+
             Assert.True((await this.portal.Post("MailingListDelete", new { Id = id })).GetProperty("Succes").GetBoolean());
             Assert.DoesNotContain(id, await this.Ids("MailingListOverview", new { Filter = new { Inactive = false } }));
             Assert.Contains(id, await this.Ids("MailingListOverview", new { Filter = new { Inactive = true } }));

@@ -8,6 +8,9 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using QuaraNo.Cms.Entities;
+using QuaraNo.Orm.Entities;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -58,6 +61,25 @@ namespace QuaraNo.Cms.Mailing.Tests
         public async Task<JsonElement> Data(string action, object body)
         {
             return (await this.Post(action, body)).GetProperty("Data");
+        }
+
+        /// <summary>Runs the requests as an editor: the settings' account without its Admin role for that while.</summary>
+        public async Task AsEditor(Func<Task> requests)
+        {
+            using var accounts = EntityHelper.Create();
+            var account = accounts.FetchEntity<AccountEntity>(AccountFields.Email == this.Services.GetRequiredService<IConfiguration>()["Cms:Account:Email"]);
+            var roles = account.Roles;
+            account.Roles = "Editor";
+            account.Save(accounts);
+            try
+            {
+                await requests();
+            }
+            finally
+            {
+                account.Roles = roles;
+                account.Save(accounts);
+            }
         }
 
         /// <summary>Saves a mailing list through MailingListSave and answers its id.</summary>

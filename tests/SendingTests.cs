@@ -35,9 +35,9 @@ namespace QuaraNo.Cms.Mailing.Tests
         private Task<uint> List() => this.portal.SaveList(new { Label = "Send " + this.u, Validation = 1, UnsubscribeTemplate = "~/mailing/Unsubscribe/{0}" });
 
         /// <summary>Saves a complete member and answers its address.</summary>
-        private async Task<string> Member(uint list, string name, string domain = "mailtest.example")
+        private async Task<string> Member(uint list, string name, string domain = "mailtest.example", string aanhef = null)
         {
-            await this.portal.Post("MailingMemberSave", new { FkMailinglist = list, Name = name, Email = name + this.u + "@" + domain, Aanhef = "Beste " + name });
+            await this.portal.Post("MailingMemberSave", new { FkMailinglist = list, Name = name, Email = name + this.u + "@" + domain, Aanhef = aanhef ?? "Beste " + name });
             return name + this.u + "@" + domain;
         }
 
@@ -88,13 +88,14 @@ namespace QuaraNo.Cms.Mailing.Tests
         {
             var list = await this.List();
             var anna = await this.Member(list, "Anna");
-            var bert = await this.Member(list, "Bert");
+            // A salutation left as its placeholder is text in the mail, not markup.
+            var bert = await this.Member(list, "Bert", aanhef: "Beste <voornaam>");
             var mailing = await this.Mailing(list);
             await this.portal.Post("MailingSaveAndSend", mailing);
 
             var message = await this.Done(mailing["Id"]);
             Assert.Equal(new[] { bert + " OK", anna + " OK" }, await this.Log(message, 2));
-            foreach (var (email, name) in new[] { (anna, "Anna"), (bert, "Bert") })
+            foreach (var (email, name) in new[] { (anna, "Anna"), (bert, "&lt;voornaam&gt;") })
             {
                 var mail = Assert.Single(this.Mails(email));
                 // The portal's own address on the domain's DNS name (localhost), the key encrypted per send log row.

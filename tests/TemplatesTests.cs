@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using BeeAuth;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using QuaraNo.Cms.Entities;
 using QuaraNo.Cms.Mailing.Common.Bee;
@@ -131,21 +130,11 @@ namespace QuaraNo.Cms.Mailing.Tests
             Assert.Equal(new[] { removed, foreign, own }, await Overview(new { Inactive = true }));
 
             // The same requests by an editor: only the current domain's templates, whatever the filter asks.
-            using var accounts = EntityHelper.Create();
-            var account = accounts.FetchEntity<AccountEntity>(AccountFields.Email == this.portal.Services.GetRequiredService<IConfiguration>()["Cms:Account:Email"]);
-            var roles = account.Roles;
-            account.Roles = "Editor";
-            account.Save(accounts);
-            try
+            await this.portal.AsEditor(async () =>
             {
                 Assert.Equal(new[] { own }, await Overview(new { FkDomain = new[] { other.Id } }));
                 Assert.Equal(new[] { removed, own }, await Overview(new { Inactive = true }));
-            }
-            finally
-            {
-                account.Roles = roles;
-                account.Save(accounts);
-            }
+            });
         }
 
         [Fact]
@@ -157,9 +146,12 @@ namespace QuaraNo.Cms.Mailing.Tests
             var domain = await this.Domain();
             var mailing = await this.SaveTemplate(domain, "Bee");
             async Task<JsonElement> Linked() => (await this.portal.Post("MailingDetailsBeeTemplate", new { Id = mailing })).GetProperty("Data");
-            Assert.True((await this.portal.Post("MailingDetailsBeeTemplateSave", new { FkMailingTemplate = mailing, Template = "{\"v\":1}", HtmlTemplate = "<p>1</p>" })).GetProperty("Succes").GetBoolean());
+            var saved = await this.portal.Post("MailingDetailsBeeTemplateSave", new { FkMailingTemplate = mailing, Template = "{\"v\":1}", HtmlTemplate = "<p>1</p>" });
+            Assert.True(saved.GetProperty("Succes").GetBoolean());
             var first = await Linked();
             Assert.Equal("{\"v\":1}", first.GetProperty("Template").GetString());
+            // The answer is the mailing as saved in that transaction, already linked.
+            Assert.Equal(first.GetProperty("Id").GetUInt32(), saved.GetProperty("Data").GetProperty("FkBeeTemplate").GetUInt32());
 
             var id = first.GetProperty("Id").GetUInt32();
             await this.portal.Post("MailingDetailsBeeTemplateSave", new { FkMailingTemplate = mailing, Id = id, Template = "{\"v\":2}", HtmlTemplate = "<p>2</p>" });

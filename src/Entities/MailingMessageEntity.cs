@@ -40,12 +40,9 @@ namespace QuaraNo.Cms.Mailing.Entities
             set { this[MailingMessageFields.FkSmtpProfile.Field] = value; }
         }
 
-        /// <summary>
-        /// Nullable property but read as a non-nullable UInt32 through GetValue.
-        /// </summary>
         public UInt32? FkAccount
         {
-            get { return GetValue<UInt32>(MailingMessageFields.FkAccount.Field); }
+            get { return GetValue<UInt32?>(MailingMessageFields.FkAccount.Field); }
             set { this[MailingMessageFields.FkAccount.Field] = value; }
         }
 
