@@ -223,14 +223,15 @@ namespace QuaraNo.Cms.Mailing
                         FkMailinglist = mailingList.Id,
                         Name = name,
                         Email = email,
-                        Tags = tags
+                        Tags = tags?.ToList()
                     };
                     existing = true;
                 }
 
                 // The new tags are appended to the member's current tags. Duplicates are removed
-                // later, because SyncMailingMemberTags uses Distinct. For a new member the tags
-                // are already in the model, so they appear twice before that step.
+                // later, because SyncMailingMemberTags uses Distinct. For a new member a copy of the
+                // tags is already in the model, so they appear twice there before that step; the
+                // caller's list, which the activity records, is left as it is.
                 if (!tags.IsEmpty())
                 {
                     (model.Tags ??= new List<string>()).AddRange(tags);
@@ -288,6 +289,7 @@ namespace QuaraNo.Cms.Mailing
         {
             switch (mailingList.Validation)
             {
+                case null:
                 case eMailinglistValidation.NoValidation:
                     activity.Progress = 100;
                     break;

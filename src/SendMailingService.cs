@@ -227,12 +227,12 @@ public class SendMailingService : ISendMailingService
         var smtpProfile = GetSmtpProfile(entityHelper, model);
 
         var mailingMessageEntity = CreateMailingMessageEntityFromModel(requestContext, smtpProfile, model);
-        // A non-empty prefix is placed in front of the subject, e.g. "TEST " + "June news" gives
-        // "TEST June news". A null or empty prefix leaves the subject unchanged.
+        // A non-empty prefix is placed in front of the subject with one space, e.g. "TEST " + "June
+        // news" gives "TEST June news". A null or empty prefix leaves the subject unchanged.
         var prefix = model.Prefix.Slim();
         if (prefix != null && !string.IsNullOrEmpty(prefix))
         {
-            mailingMessageEntity.Subject = prefix + mailingMessageEntity.Subject;
+            mailingMessageEntity.Subject = prefix + " " + mailingMessageEntity.Subject;
         }
 
         mailingMessageEntity.Save(entityHelper);
@@ -496,7 +496,7 @@ public class SendMailingService : ISendMailingService
         // confirmed members that would be skipped for missing data.
         var query = new Query()
             .SetTable(MailingMemberFields.Table)
-            .AddJoin(MailingMemberFields.Relations.MailingList)
+            .AddJoin(MailingMemberFields.Relations.MailingList, MailingListFields.DateRemoved == null)
             .AddJoin(
                 new Join(JoinType.LeftJoin,
                     MailingSendlogFields.FkMailingMember,

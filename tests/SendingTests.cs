@@ -216,7 +216,7 @@ namespace QuaraNo.Cms.Mailing.Tests
             await this.portal.Post("MailingSaveAndSendTest", mailing);
             var message = await this.Done(mailing["Id"]);
             Assert.Equal(new[] { address + " OK" }, await this.Log(message, 1));
-            Assert.Contains("Subject: [Development] [TEST]News " + this.u, Assert.Single(this.Mails(address)));
+            Assert.Contains("Subject: [Development] [TEST] News " + this.u, Assert.Single(this.Mails(address)));
             Assert.Empty(this.Mails(member));
 
             mailing.Remove("FkBeeTemplate");

@@ -202,10 +202,8 @@ namespace QuaraNo.Cms.Mailing.Controllers
 			result.Data = mailing.FkBeeTemplate == null
         ? new MailingBeeTemplateModel { Template = this.KeyValueStoreHelper.Get($"bee_template_{mailing.FkDomain}") }
         : service.GetDetails<MailingBeeTemplateModel>(requestContext, mailing.FkBeeTemplate.Value);
-			// This assumes result.Data is never null, because the property is set before the null
-			// check below. If service.GetDetails returns null for a dangling FkBeeTemplate, this
-			// line throws.
-			result.Data.FkMailingTemplate = mailing.Id;
+			// A dangling FkBeeTemplate gives no details, which the check below reports as unsuccessful.
+			result.Data?.FkMailingTemplate = mailing.Id;
 			result.Succes = result.Data != null;
 			return this.Json(result);
 		}

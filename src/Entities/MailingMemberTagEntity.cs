@@ -17,19 +17,15 @@ namespace QuaraNo.Cms.Mailing.Entities
 			set { this[MailingMemberTagFields.Id.Field] = value; }
 		}
 
-		/// <summary>
-		/// The property is nullable but reads the value as a non-nullable UInt32; the column itself
-		/// allows null.
-		/// </summary>
 		public UInt32? FkMailingMember
 		{
-			get { return GetValue<UInt32>(MailingMemberTagFields.FkMailingMember.Field); }
+			get { return GetValue<UInt32?>(MailingMemberTagFields.FkMailingMember.Field); }
 			set { this[MailingMemberTagFields.FkMailingMember.Field] = value; }
 		}
 
 		public UInt32? FkTag
 		{
-			get { return GetValue<UInt32>(MailingMemberTagFields.FkTag.Field); }
+			get { return GetValue<UInt32?>(MailingMemberTagFields.FkTag.Field); }
 			set { this[MailingMemberTagFields.FkTag.Field] = value; }
 		}
 	}

@@ -128,6 +128,7 @@ public class SendMailingThreadService
 
             activity.Send = cntSend;
             activity.Failed = cntFailed;
+            activity.Handled = cntHandled;
             activity.Progress = 100;
             activity.Save(requestContext);
         }
@@ -237,9 +238,8 @@ public class SendMailingThreadService
             if (entityHelper.Save(mailingLog) == false)
                 throw new Exception("Cant save sendlog for " + member.Email);
 
-            // Progress follows sent mail only; failed or skipped recipients do not move it
-            // forward.
-            percentageDone.SetValue(cntSend);
+            // Progress follows every recipient done, handled or failed.
+            percentageDone.SetValue(cntHandled + cntFailed);
         }
     }
     /// <summary>
