@@ -101,14 +101,14 @@ namespace QuaraNo.Cms.Mailing
         {
             // Validation will be skipped
 
-            var @as = entityHelper.FetchEntity<MailingListEntity>(new Filter(MailingListFields.Label, mailingList));
-            if (!@as.Exists())
+            var mailingListEntity = entityHelper.FetchEntity<MailingListEntity>(new Filter(MailingListFields.Label, mailingList));
+            if (!mailingListEntity.Exists())
             {
                 ApplicationLogging.Log("MailingList", string.Format("Requested mailinglist '{0}' does not exist", mailingList ?? "(No name provided)"), ApplicationLoggingLevel.Error);
                 throw new Exception("Requested mailinglist does not exist");
             }
 
-            return AddMemberConfirmed(requestContext, entityHelper, @as, name, email, activity);
+            return AddMemberConfirmed(requestContext, entityHelper, mailingListEntity, name, email, activity);
         }
 
         /// <summary>
@@ -157,15 +157,15 @@ namespace QuaraNo.Cms.Mailing
         /// </summary>
         public bool AddMember(CmsRequestContext requestContext, EntityHelper entityHelper, string mailingList, string name, string email)
         {
-            var @as = entityHelper.FetchEntity<MailingListEntity>(new Filter(MailingListFields.Label, mailingList));
-            if (!@as.Exists())
+            var mailingListEntity = entityHelper.FetchEntity<MailingListEntity>(new Filter(MailingListFields.Label, mailingList));
+            if (!mailingListEntity.Exists())
             {
                 ApplicationLogging.Log("MailingList", string.Format("Requested mailinglist '{0}' does not exist", mailingList ?? "(No name provided)"), ApplicationLoggingLevel.Error);
 
                 throw new Exception("Requested mailinglist does not exist");
             }
 
-            return AddMember(requestContext, entityHelper, @as, name, email);
+            return AddMember(requestContext, entityHelper, mailingListEntity, name, email);
         }
 
         /// <summary>
@@ -211,10 +211,8 @@ namespace QuaraNo.Cms.Mailing
 
             try
             {
-                // existing is set to true only in the branch where no member was found, and
-                // activity.Existing receives its negation. So activity.Existing ends true when the
-                // member was already on the list.
-                var existing = false;
+                // activity.Existing ends true when the member was already on the list.
+                var isNew = false;
                 var model = GetDetails(entityHelper, mailingList, email);
                 if (model == null)
                 {
@@ -225,7 +223,7 @@ namespace QuaraNo.Cms.Mailing
                         Email = email,
                         Tags = tags?.ToList()
                     };
-                    existing = true;
+                    isNew = true;
                 }
 
                 // The new tags are appended to the member's current tags. Duplicates are removed
@@ -243,7 +241,7 @@ namespace QuaraNo.Cms.Mailing
                 activity.FkMailingMember = model.Id;
                 activity.FkRefProp = model.Id;
 
-                activity.Existing = existing == false;
+                activity.Existing = isNew == false;
                 // This may send the opt-in mail, and that mail needs the activity id.
                 // SendValidationEmail saves the activity first when it has no id yet.
                 SendConfirmationIfRequired(requestContext, entityHelper, mailingList, model, activity);
@@ -316,16 +314,16 @@ namespace QuaraNo.Cms.Mailing
         /// </summary>
         public virtual MailingMemberModel GetDetails(EntityHelper entityHelper, MailingListEntity mailingList, string email)
         {
-            var mmmProjector = EntityProjector<MailingMemberModel>.CreateFromModel();
+            var projector = EntityProjector<MailingMemberModel>.CreateFromModel();
             var query = new Query()
                 .SetTable(MailingListFields.Table)
                 .AddJoin(MailingListFields.Relations.Members)
                 .AddJoin(MailingMemberFields.Relations.MemberTags, JoinType.Left)
                 .AddJoin(MailingMemberTagFields.Relations.Tag, JoinType.Left)
                 .AddCondition(MailingMemberFields.FkMailinglist == mailingList.Id & MailingMemberFields.Email == email)
-                .AddGroupingAndFields(mmmProjector);
+                .AddGroupingAndFields(projector);
 
-            return mmmProjector.Merge(entityHelper, query).FirstOrDefault();
+            return projector.Merge(entityHelper, query).FirstOrDefault();
         }
 
         public virtual bool SyncMember(EntityHelper entityHelper, MailingListEntity mailingList, MailingMemberModel model)
@@ -391,14 +389,14 @@ namespace QuaraNo.Cms.Mailing
         protected virtual bool SyncMailingMemberTags(EntityHelper entityHelper, MailingMemberEntity mailingMemberEntity, List<string>? tags)
         {
             var changes = 0;
-            var mtrProjector = EntityProjector<TagRelationModel>.CreateFromModel();
+            var projector = EntityProjector<TagRelationModel>.CreateFromModel();
             var query = new Query()
                 .SetTable(MailingMemberFields.Table)
                 .AddJoin(MailingMemberFields.Relations.MemberTags)
                 .AddJoin(MailingMemberTagFields.Relations.Tag)
                 .AddCondition(MailingMemberFields.Id == mailingMemberEntity.Id);
 
-            var oldtags = mtrProjector.Merge(entityHelper, query);
+            var oldTags = projector.Merge(entityHelper, query);
             var newTags = new List<TagRelationModel>();
 
             if (!tags.IsEmpty())
@@ -409,10 +407,10 @@ namespace QuaraNo.Cms.Mailing
                     if (string.IsNullOrEmpty(tag))
                         continue;
 
-                    var e = oldtags.FirstOrDefault(e => e.Tag.Equals(tag, StringComparison.InvariantCultureIgnoreCase));
-                    if (e != null)
+                    var existingTag = oldTags.FirstOrDefault(e => e.Tag.Equals(tag, StringComparison.InvariantCultureIgnoreCase));
+                    if (existingTag != null)
                     {
-                        newTags.Add(e);
+                        newTags.Add(existingTag);
                         continue;
                     }
 
@@ -431,18 +429,18 @@ namespace QuaraNo.Cms.Mailing
                     if (tagEntity.IsDirty)
                         tagEntity.Save(entityHelper);
 
-                    var mt = new MailingMemberTagEntity()
+                    var memberTag = new MailingMemberTagEntity()
                     {
                         FkTag = tagEntity.Id,
                         FkMailingMember = mailingMemberEntity.Id
                     };
 
-                    mt.Save(entityHelper);
+                    memberTag.Save(entityHelper);
                     newTags.Add(new TagRelationModel()
                     {
                         Tag = tag,
                         FkTag = tagEntity.Id,
-                        FkMemberTag = mt.Id
+                        FkMemberTag = memberTag.Id
                     });
 
                     changes++;
@@ -450,10 +448,10 @@ namespace QuaraNo.Cms.Mailing
             }
 
             // Remove tags
-            var del = oldtags.Except(newTags);
-            foreach (var d in del)
+            var removedTags = oldTags.Except(newTags);
+            foreach (var removedTag in removedTags)
             {
-                entityHelper.DeleteEntities<MailingMemberTagEntity>(new Filter(MailingMemberTagFields.Id, d.FkMemberTag));
+                entityHelper.DeleteEntities<MailingMemberTagEntity>(new Filter(MailingMemberTagFields.Id, removedTag.FkMemberTag));
                 changes++;
             }
 
@@ -713,7 +711,7 @@ namespace QuaraNo.Cms.Mailing
             if (mailingList.FkDomain.HasValue == true)
             {
                 // Only set all other members that are pending or confirmed, but on the same domains
-                var s = new Query()
+                var query = new Query()
                     .SetTable(MailingMemberFields.Table)
                     .AddJoin(MailingMemberFields.Relations.MailingList)
                     .AddCondition(
@@ -725,7 +723,7 @@ namespace QuaraNo.Cms.Mailing
                 entityHelper.UpdateDirect(new MailingMemberEntity()
                 {
                     Status = eMailingMemberStatus.Unsubscribed
-                }, s);
+                }, query);
             }
 
 
@@ -830,30 +828,30 @@ namespace QuaraNo.Cms.Mailing
 
                     progressPercentage.SetValue(row);
 
-                    var n = name.To<string>();
-                    var e = email.To<string>();
-                    var a = record.Fields.Count >= 3 ? record[2].To<string>() : null;
+                    var memberName = name.To<string>();
+                    var memberEmail = email.To<string>();
+                    var aanhef = record.Fields.Count >= 3 ? record[2].To<string>() : null;
 
-                    if (string.IsNullOrEmpty(n = n.Slim()))
+                    if (string.IsNullOrEmpty(memberName = memberName.Slim()))
                     {
                         stats.Invalid++;
                         continue;
                     }
 
-                    if (string.IsNullOrEmpty(e = e.Slim()))
+                    if (string.IsNullOrEmpty(memberEmail = memberEmail.Slim()))
                     {
                         stats.Invalid++;
                         continue;
                     }
 
-                    if (!_emailAddressValidation.IsValid(ref e))
+                    if (!_emailAddressValidation.IsValid(ref memberEmail))
                     {
                         stats.Invalid++;
                         continue;
                     }
 
                     // Check whether the user already exists
-                    if (!validateExistsOn.IsEmpty() && entityHelper.FetchEntity<MailingMemberEntity>(new Filter(MailingMemberFields.FkMailinglist, validateExistsOn) & new Filter(MailingMemberFields.Email, e)).Exists())
+                    if (!validateExistsOn.IsEmpty() && entityHelper.FetchEntity<MailingMemberEntity>(new Filter(MailingMemberFields.FkMailinglist, validateExistsOn) & new Filter(MailingMemberFields.Email, memberEmail)).Exists())
                     {
                         stats.Exists++;
                         continue;
@@ -861,7 +859,7 @@ namespace QuaraNo.Cms.Mailing
 
                     // Check whether the user has unsubscribed before
                     if (!model.ValidateUnsubscribedOn.IsEmpty() && entityHelper.FetchEntity<MailingMemberEntity>(
-                        new Filter(MailingMemberFields.FkMailinglist, model.ValidateUnsubscribedOn) & new Filter(MailingMemberFields.Email, e) &
+                        new Filter(MailingMemberFields.FkMailinglist, model.ValidateUnsubscribedOn) & new Filter(MailingMemberFields.Email, memberEmail) &
                         new Filter(MailingMemberFields.State, eMailingMemberStatus.Unsubscribed)).Exists())
                     {
                         stats.Unsubscribed++;
@@ -869,12 +867,12 @@ namespace QuaraNo.Cms.Mailing
                     }
 
                     // Fetch or create a new entity on this mailinglist
-                    var mailingMemberEntity = entityHelper.FetchEntity<MailingMemberEntity>(new Filter(MailingMemberFields.FkMailinglist, model.FkMailing.Value) & new Filter(MailingMemberFields.Email, e))
+                    var mailingMemberEntity = entityHelper.FetchEntity<MailingMemberEntity>(new Filter(MailingMemberFields.FkMailinglist, model.FkMailing.Value) & new Filter(MailingMemberFields.Email, memberEmail))
                         ?? new MailingMemberEntity()
                         {
                             FkMailinglist = model.FkMailing.Value,
-                            Name = n,
-                            Email = e,
+                            Name = memberName,
+                            Email = memberEmail,
                             DateCreated = DateTime.Now,
                             DateModified = DateTime.Now,
                             Status = eMailingMemberStatus.Confirmed
@@ -883,7 +881,7 @@ namespace QuaraNo.Cms.Mailing
                     // A salutation is only filled in when the member has none. Column 2 wins over
                     // the derived value.
                     if (mailingMemberEntity.IsNew || string.IsNullOrEmpty(mailingMemberEntity.Aanhef))
-                        mailingMemberEntity.Aanhef = a ?? mailingMemberEntity.GetAanhef();
+                        mailingMemberEntity.Aanhef = aanhef ?? mailingMemberEntity.GetAanhef();
 
                     if (mailingMemberEntity.IsNew)
                         stats.New++;

@@ -18,7 +18,7 @@ public class MailinglistHelper
     using EntityHelper entityHelper = EntityHelper.Create();
     // MemberCount aggregates member ids per list, so the query must be grouped by the projected
     // fields, which AddGroupingAndFields does.
-    EntityProjector<MailingListModel> fromModel =
+    EntityProjector<MailingListModel> projector =
       EntityProjector<MailingListModel>.CreateFromModel().Set(m => m.MemberCount,MailingMemberFields.Id.Aggregation());
     // The member join keeps its state filter in the join condition rather than in a WHERE clause,
     // so lists with no confirmed members still appear with a count of zero; the null check keeps
@@ -26,14 +26,14 @@ public class MailinglistHelper
     Query query = new Query().SetTable<MailingListFields>().AddJoin<MailingMemberFields>(MailingListFields.Relations.Members, JoinType.LeftOuterJoin,
       MailingMemberFields.State == null | MailingMemberFields.State == eMailingMemberStatus.Confirmed)
                   .AddOrder<MailingListFields>(MailingListFields.Label)
-                  .UsePager(pager).AddGroupingAndFields(fromModel);
-    return fromModel.Merge(entityHelper, query);
+                  .UsePager(pager).AddGroupingAndFields(projector);
+    return projector.Merge(entityHelper, query);
   }
 
   public List<MailingListModel> OverviewByDomain(CmsRequestContext requestContext, MailingAutoloadModel pager)
   {
     using EntityHelper entityHelper = EntityHelper.Create();
-    EntityProjector<MailingListModel> fromModel =
+    EntityProjector<MailingListModel> projector =
       EntityProjector<MailingListModel>.CreateFromModel().Set(m => m.MemberCount, MailingMemberFields.Id.Aggregation());
     Query query = new Query().SetTable<MailingListFields>().AddJoin<QuaraNo.Cms.Entities.DomainEntity>(MailingListFields.Relations.Domain, JoinType.LeftOuterJoin)
       .AddJoin<MailingMemberFields>(MailingListFields.Relations.Members, JoinType.LeftOuterJoin,
@@ -61,9 +61,9 @@ public class MailinglistHelper
     
     // Paging and grouping are applied last so the optional filter conditions above are part of the
     // paged query.
-    query.UsePager(pager).AddGroupingAndFields(fromModel);
+    query.UsePager(pager).AddGroupingAndFields(projector);
 
-    return fromModel.Merge(entityHelper, query);
+    return projector.Merge(entityHelper, query);
   }
 
   public List<MailingListModel> OverviewMonitorSubscriptions()
@@ -74,11 +74,11 @@ public class MailinglistHelper
 
   public List<MailingListModel> OverviewMonitorSubscriptions(EntityHelper entityHelper)
   {
-    EntityProjector<MailingListModel> fromModel = EntityProjector<MailingListModel>.CreateFromModel();
+    EntityProjector<MailingListModel> projector = EntityProjector<MailingListModel>.CreateFromModel();
     Query query = new Query().SetTable<MailingListFields>()
       .AddCondition(MailingListFields.MonitorSubscriptions == true)
       .AddOrder(MailingListFields.Label);
-    return fromModel.Merge(entityHelper, query);
+    return projector.Merge(entityHelper, query);
   }
 
   /// <summary>
@@ -86,12 +86,12 @@ public class MailinglistHelper
   /// </summary>
   public MailingListModel? OverviewMonitorSubscriptions(EntityHelper entityHelper, uint fkMailingList)
   {
-    EntityProjector<MailingListModel> fromModel = EntityProjector<MailingListModel>.CreateFromModel();
+    EntityProjector<MailingListModel> projector = EntityProjector<MailingListModel>.CreateFromModel();
     Query query = new Query().SetTable<MailingListFields>()
       .AddCondition(MailingListFields.MonitorSubscriptions == true)
       .AddCondition(MailingListFields.Id == fkMailingList)
       .AddOrder(MailingListFields.Label);
-    return fromModel.Merge(entityHelper, query).FirstOrDefault();
+    return projector.Merge(entityHelper, query).FirstOrDefault();
   }
 
   public MailingListModel? Details(uint fkMailinglist)
@@ -102,10 +102,10 @@ public class MailinglistHelper
 
   public MailingListModel? Details(EntityHelper entityHelper, uint fkMailinglist)
   {
-    EntityProjector<MailingListModel> fromModel = EntityProjector<MailingListModel>.CreateFromModel();
+    EntityProjector<MailingListModel> projector = EntityProjector<MailingListModel>.CreateFromModel();
     Query query = new Query().SetTable<MailingListFields>()
       .AddCondition(MailingListFields.Id == fkMailinglist);
-    return fromModel.Merge(entityHelper, query).FirstOrDefault();
+    return projector.Merge(entityHelper, query).FirstOrDefault();
   }
 
   /// <summary>
@@ -152,7 +152,7 @@ public class MailinglistHelper
     }
 
     // The opt-in fields are kept only for double opt-in lists and are cleared otherwise.
-    bool huddled = entity.Validation == eMailinglistValidation.DoubleOpt;
+    bool isDoubleOpt = entity.Validation == eMailinglistValidation.DoubleOpt;
 
     entity.Label = model.Label;
     entity.MonitorSubscriptions = model.MonitorSubscriptions;
@@ -160,10 +160,10 @@ public class MailinglistHelper
     // bound to the current domain.
     entity.FkDomain = isAdmin ? model.FkDomain : requestContext.Domain.Id;
     entity.FkAuthorization = isAdmin ? model.FkAuthorization : entity.FkAuthorization;
-    entity.FkDomainSmtpProfile = huddled ? model.FkDomainSmtpProfile : null;
-    entity.OptInMessageBody = huddled ? model.OptInMessageBody : null;
-    entity.OptInMessageSubject = huddled ? model.OptInMessageSubject : null;
-    entity.ConfirmPath = huddled ? model.ConfirmPath : null;
+    entity.FkDomainSmtpProfile = isDoubleOpt ? model.FkDomainSmtpProfile : null;
+    entity.OptInMessageBody = isDoubleOpt ? model.OptInMessageBody : null;
+    entity.OptInMessageSubject = isDoubleOpt ? model.OptInMessageSubject : null;
+    entity.ConfirmPath = isDoubleOpt ? model.ConfirmPath : null;
     entity.UnsubscribeTemplate = model.UnsubscribeTemplate;
     if (entity.IsDirty)
     {

@@ -54,7 +54,7 @@ public class SendBeeTemplateMailingThreadService : SendMailingThreadService
         if (!string.IsNullOrEmpty(entity.UnsubscribeUrl))
         {
             var url = requestContext.GetService<IUrlHelper>();
-            string unsubscribeUrl = url.MailingUrl(requestContext, islocal, entity.UnsubscribeUrl, Campaign);
+            string unsubscribeUrl = url.MailingUrl(requestContext, IsLocal, entity.UnsubscribeUrl, Campaign);
             // The unsubscribe placeholder is left in the HTML when the log entry has no
             // unsubscribe URL.
             mailHtml.Replace(Settings.UnsubscribeTemplate, unsubscribeUrl);
@@ -119,7 +119,7 @@ public class SendBeeTemplateMailingThreadService : SendMailingThreadService
                     builder.Append(" ");
                     if (kvp.Value.StartsWith("~/"))
                     {
-                        var urlValue = url.MailingUrl(context, islocal, kvp.Value, Campaign);
+                        var urlValue = url.MailingUrl(context, IsLocal, kvp.Value, Campaign);
                         builder.Append($"{kvp.Key}=\"{urlValue}\"");
                     }
                     else
@@ -224,7 +224,7 @@ public class SendBeeTemplateMailingThreadService : SendMailingThreadService
         // are.
         if (href.StartsWith("~"))
         {
-            element.SetAttribute("href", url.MailingUrl(context, islocal, href, Campaign));
+            element.SetAttribute("href", url.MailingUrl(context, IsLocal, href, Campaign));
         }
     }
 
@@ -235,7 +235,7 @@ public class SendBeeTemplateMailingThreadService : SendMailingThreadService
 
         if (src.StartsWith("~"))
         {
-            element.SetAttribute("src", url.MailingUrl(context, islocal, src, Campaign));
+            element.SetAttribute("src", url.MailingUrl(context, IsLocal, src, Campaign));
         }
     }
 }

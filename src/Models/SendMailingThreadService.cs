@@ -33,7 +33,7 @@ namespace QuaraNo.Cms.Mailing.Models;
 
 public class SendMailingThreadService
 {
-    public bool islocal { get; set; } = true;
+    public bool IsLocal { get; set; } = true;
 
     public readonly SendViewAsMessageService SendViewAsMessageService;
     public readonly IServiceScopeFactory ServiceScopeFactory;
@@ -92,12 +92,11 @@ public class SendMailingThreadService
 
         using (var entityHelper = EntityHelper.Create())
         {
-            var result = default(ProviderResult);
-
             // The message must be stored as Sending before any mail goes out; if that save fails
             // nothing is sent and null is returned.
             MailingMessage.Status = eMailingMessageStatus.Sending;
-            if (!(result = entityHelper.Save(MailingMessage)).OK)
+            var result = entityHelper.Save(MailingMessage);
+            if (!result.OK)
             {
                 requestContext.Logging().Log("SendMailing", "Can't update state of mailing to sending: " + result.Error);
                 return null;
@@ -252,15 +251,13 @@ public class SendMailingThreadService
             throw new Exception("Won't send cause address " + mailingLog.Email + " is already in list");
 
         var result = false;
-        string html = null;
-        string plainText = null;
 
         // Must run before rendering, since it sets the campaign and unsubscribe URL that the view
         // reads from the log entity.
         PrepareMessage(requestContext, mailingLog, mailingList, mailingMessage);
 
-        html = RenderHtml(requestContext, mailingLog, mailingList, mailingMessage);
-        plainText = RenderPlainText(requestContext, mailingLog, mailingList, mailingMessage, html);
+        var html = RenderHtml(requestContext, mailingLog, mailingList, mailingMessage);
+        var plainText = RenderPlainText(requestContext, mailingLog, mailingList, mailingMessage, html);
 
         // Checked after the plain text is built, so the converter also receives the empty or null
         // html.
@@ -340,7 +337,7 @@ public class SendMailingThreadService
         return null;
     }
 
-    public virtual string RenderPlainText(CmsRequestContext requestContext, MailingSendlogEntity entity, MailingListEntity MailingList, MailingMessageEntity Mailing, string html)
+    public virtual string RenderPlainText(CmsRequestContext requestContext, MailingSendlogEntity entity, MailingListEntity mailingList, MailingMessageEntity mailingMessage, string html)
     {
         return new HtmlToText().Convert(html);
     }
@@ -351,18 +348,18 @@ public class SendMailingThreadService
     /// </summary>
     public virtual string RenderHtml(CmsRequestContext requestContext, MailingSendlogEntity entity, MailingListEntity mailingList, MailingMessageEntity mailingMessage)
     {
-        var lViewRender = requestContext.GetService<IViewRenderService>();
+        var viewRenderService = requestContext.GetService<IViewRenderService>();
         var viewData = new ViewDataDictionary(new EmptyModelMetadataProvider(), new ModelStateDictionary())
         {
             Model = entity
         };
-        viewData.Add("isLocal", islocal);
+        viewData.Add("isLocal", IsLocal);
 
         // Falls back to the scoped ActionContext when the factory has none, as in a background run
         // without a request.
         var actionContext = requestContext.GetService<ICmsActionContextFactory>().ActionContext ?? requestContext.GetService<ActionContext>();
 
-        var result = lViewRender.RenderToString(actionContext, mailingMessage.ViewPath, entity, viewData);
+        var result = viewRenderService.RenderToString(actionContext, mailingMessage.ViewPath, entity, viewData);
         return mailingMessage.CssInline != true ? result : this.SendViewAsMessageService.MoveCssInline(result);
     }
 
