@@ -24,9 +24,9 @@ public class MailingDetailService
         Dependencies = new List<iEntityField>() { MailingListFields.DateModified },
         MethodCall = () =>
             {
-                using (var eh = EntityHelper.Create())
+                using (var entityHelper = EntityHelper.Create())
                 {
-                    var result = eh.FetchCollection<MailingListEntity>(new OrderByCollection(MailingListFields.Label, OrderByDirection.asc));
+                    var result = entityHelper.FetchCollection<MailingListEntity>(new OrderByCollection(MailingListFields.Label, OrderByDirection.asc));
                     return result.ToDictionary(k => k.Id, v => v.Label);
                 }
             }
@@ -44,17 +44,17 @@ public class MailingDetailService
     {
         // The projector defines both the selected fields and the grouping, so the left joins to
         // lists and files fold into a single detail model rather than one row per join.
-        var pm = EntityProjector<Models.MailingDetailModel>.CreateFromModel();
-        var q = new Query()
+        var projector = EntityProjector<Models.MailingDetailModel>.CreateFromModel();
+        var query = new Query()
             .SetTable(MailingTemplateFields.Table)
             .AddJoin(MailingTemplateFields.Relations.MailingTemplateLists, JoinType.left)
             .AddJoin(MailingTemplateFields.Relations.MailingTemplateFiles, JoinType.left)
             .AddJoin(MailingTemplateListsFields.Relations.MailingList, JoinType.left)
             .AddCondition(MailingTemplateFields.Id == fkMailingTemplate)
-            .AddGroupingAndFields(pm);
+            .AddGroupingAndFields(projector);
 
         // Returns null when no template matches the id.
-        return pm.Merge(entityHelper, q).FirstOrDefault();
+        return projector.Merge(entityHelper, query).FirstOrDefault();
     }
 
     public virtual bool Delete(CmsRequestContext requestContext, Models.MailingDetailModel model)
@@ -114,14 +114,14 @@ public class MailingDetailService
         templateEntity.FkSmtpProfile = model.FkSmtpProfile;
         // Text values are capped at fixed lengths before storing, e.g. a 120 character subject is
         // kept at 100.
-        templateEntity.Subject = model.Subject.Max(100);
-        templateEntity.Preheader = model.Preheader.Max(400);
+        templateEntity.Subject = model.Subject.Max(MailingTemplateFields.Maxlength.Subject);
+        templateEntity.Preheader = model.Preheader.Max(MailingTemplateFields.Maxlength.Preheader);
         templateEntity.FkTemplate = model.FkBeeTemplate;
-        templateEntity.View = model.View.Max(100);
-        templateEntity.UtmSource = model.UtmSource.Max(50);
-        templateEntity.UtmMedium = model.UtmMedium.Max(50);
-        templateEntity.UtmCampaign = model.UtmCampaign.Max(50);
-        templateEntity.UrlOnline = model.UrlOnline.Max(150);
+        templateEntity.View = model.View.Max(MailingTemplateFields.Maxlength.View);
+        templateEntity.UtmSource = model.UtmSource.Max(MailingTemplateFields.Maxlength.UtmSource);
+        templateEntity.UtmMedium = model.UtmMedium.Max(MailingTemplateFields.Maxlength.UtmMedium);
+        templateEntity.UtmCampaign = model.UtmCampaign.Max(MailingTemplateFields.Maxlength.UtmCampaign);
+        templateEntity.UrlOnline = model.UrlOnline.Max(MailingTemplateFields.Maxlength.UrlOnline);
         templateEntity.IncludeDomainAccounts = model.IncludeDomainAccounts;
         templateEntity.CssInline = model.CssInline;
         templateEntity.Generator = model.Generator;
@@ -324,12 +324,12 @@ public class MailingDetailService
 
         using (var helper = EntityHelper.Create())
         {
-            var pm = EntityProjector<Models.MailingDetailsBasicModel>.CreateFromModel();
+            var projector = EntityProjector<Models.MailingDetailsBasicModel>.CreateFromModel();
             var query = new Query()
                 .SetTable(MailingTemplateFields.Table)
                 .AddJoin(MailingTemplateFields.Relations.Domain, JoinType.left)
                 .AddOrder(MailingTemplateFields.DateCreated, OrderByDirection.desc)
-                .AddGroupingAndFields(pm)
+                .AddGroupingAndFields(projector)
                 .UsePager(pager);
 
 
@@ -351,7 +351,7 @@ public class MailingDetailService
                 query.AddCondition(MailingTemplateFields.FkDomain == fkDomain);
             }
 
-            return pm.Merge(helper, query);
+            return projector.Merge(helper, query);
         }
     }
 }

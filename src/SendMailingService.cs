@@ -218,8 +218,7 @@ public class SendMailingService : ISendMailingService
             .SetTable(DomainSmtpFields.Table)
             .AddCondition(DomainSmtpFields.Id == model.FkSmtpProfile)
             .AddGroupingAndFields(projector);
-        var smtpProfile = projector.Merge(entityHelper, query).FirstOrDefault() ?? throw new Exception("SMTP profile not found");
-        return smtpProfile;
+        return projector.Merge(entityHelper, query).FirstOrDefault() ?? throw new Exception("SMTP profile not found");
     }
 
     public MailingMessageContainer CreateTestMailing(EntityHelper entityHelper, CmsRequestContext requestContext, MailingDetailSendTestModel model)

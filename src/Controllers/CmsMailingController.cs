@@ -392,11 +392,7 @@ namespace QuaraNo.Cms.Mailing.Controllers
 				Domain = this.RequestContext.GetService<EntityCollectionCache<DomainEntity>>().Collection.Select(m => new OptionModel<uint>() { Id = m.Id, Label = m.Name }).ToList(),
 				DomainSmtp = this.RequestContext.GetService<EntityCollectionCache<DomainSmtpEntity>>().Collection.Where(m => m.FkDomain != null).Select(m => new DomainOptionModel() { Id = m.Id, Label = $"{m.AddressFrom} ({m.Hostname})", FkDomain = m.FkDomain.Value }).ToList(),
 				AddressBooks = this.RequestContext.AuthorizationCache().OrderBy(a => a.Label)
-					.Select(a =>
-					{
-						uint i = a.Id;
-						return new KeyValueModel<uint>(i, $"{a.Label} ({a.AuthorizationType ?? AuthorizationType.Adressbook})");
-					}).ToList(),
+					.Select(a => new KeyValueModel<uint>(a.Id, $"{a.Label} ({a.AuthorizationType ?? AuthorizationType.Adressbook})")).ToList(),
 			};
 		}
 		[AjaxRequest, SessionUpdate, SessionRequestValidator]

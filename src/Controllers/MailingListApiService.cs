@@ -41,7 +41,7 @@ namespace QuaraNo.Cms.Mailing.Controllers
             using var entityHelper = EntityHelper.Create();
 
             var projector = EntityProjector<MailingListApiModel>.CreateFromModel();
-            var q = MailingListOAuthAppQuery()
+            var query = MailingListOAuthAppQuery()
                 .AddCondition(MailingListFields.Id == pager.FkMailingList)
                 .AddGroupingAndFields(
                     projector
@@ -50,20 +50,20 @@ namespace QuaraNo.Cms.Mailing.Controllers
                 .UsePager(pager);
 
 
-            return projector.Merge(entityHelper, q);
+            return projector.Merge(entityHelper, query);
         }
 
         public MailingListApiModel? GetMailingAppToken(CmsRequestContext requestContext, EntityHelper entityHelper, AppAccessTokenModel token)
         {
             var projector = EntityProjector<MailingListApiModel>.CreateFromModel();
-            var q = MailingListOAuthAppQuery()
+            var query = MailingListOAuthAppQuery()
                 .AddCondition(OauthTokenFields.Id == token.FkOauthToken)
 
                 ;
 
 
 
-            return projector.Merge(entityHelper, q).FirstOrDefault();
+            return projector.Merge(entityHelper, query).FirstOrDefault();
         }
 
         public List<ApiOauthAppModel> GetOAuthApps()
@@ -71,14 +71,14 @@ namespace QuaraNo.Cms.Mailing.Controllers
             using var entityHelper = EntityHelper.Create();
 
             var projector = EntityProjector<ApiOauthAppModel>.CreateFromModel();
-            var q = new Query()
+            var query = new Query()
                 .SetTable(OauthAppFields.Table)
                 .AddCondition(OauthAppFields.Active == true)
                 .AddOrder(OauthAppFields.Description)
 
                 ;
 
-            return projector.Merge(entityHelper, q);
+            return projector.Merge(entityHelper, query);
 
         }
 
@@ -113,7 +113,7 @@ namespace QuaraNo.Cms.Mailing.Controllers
                 .AddCondition(OauthAppFields.Id == app.Id)
                 );
 
-            var token = OauthService.CreateAccessToken(entityHelper, app, ((IAccountIdentifier)requestContext.Account).Id!.Value, null, OauthTokenAccessType.Code, scopes, 1825);
+            var token = OauthService.CreateAccessToken(entityHelper, app, requestContext.Account.Id.Value, null, OauthTokenAccessType.Code, scopes, 1825);
 
             MailingListOauthEntity newMailinglistApp = new()
             {
