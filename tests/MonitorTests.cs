@@ -8,7 +8,7 @@ using Xunit;
 
 namespace QuaraNo.Cms.Mailing.Tests
 {
-    /// <summary>J15: the subscription monitor raises a card for a monitored list whose confirmed members lack a salutation.</summary>
+    /// <summary>The subscription monitor raises a card for a monitored list whose confirmed members lack a salutation.</summary>
     [Collection("Portal")]
     public class MonitorTests
     {
